@@ -18,15 +18,17 @@ namespace PelreTec
         {
             var eksik = new List<string>();
             Dictionary<string, object> e = Json.Nesne(Json.Al(Json.Nesne(Json.Al(this.kok, "paketler")), p.Anahtar));
+            double ekranBellegi = Json.Sayi(e, "ekran_bellegi_gb", 0);
+            double bellek = Json.Sayi(e, "bellek_gb", 0);
+            double cekirdek = Json.Sayi(e, "cekirdek", 0);
             if (p.Gpu && d.NvidiaAd == null)
                 eksik.Add("NVIDIA ekran kartı");
-            else if (p.Gpu && Donanim.GB(d.EkranBellegi) < Json.Sayi(e, "ekran_bellegi_gb", 0))
-                eksik.Add(Donanim.GBYazi(d.EkranBellegi) + " yerine en az "
-                    + Json.Sayi(e, "ekran_bellegi_gb", 0) + " GB ekran belleği");
-            if (Donanim.GB(d.Bellek) < Json.Sayi(e, "bellek_gb", 0))
-                eksik.Add(Donanim.GBYazi(d.Bellek) + " yerine en az " + Json.Sayi(e, "bellek_gb", 0) + " GB bellek");
-            if (d.Cekirdek < Json.Sayi(e, "cekirdek", 0))
-                eksik.Add(d.Cekirdek + " yerine en az " + Json.Sayi(e, "cekirdek", 0) + " işlemci çekirdeği");
+            else if (p.Gpu && Donanim.GB(d.EkranBellegi) < ekranBellegi)
+                eksik.Add(Donanim.GBYazi(d.EkranBellegi) + " yerine en az " + ekranBellegi + " GB ekran belleği");
+            if (Donanim.GB(d.Bellek) < bellek)
+                eksik.Add(Donanim.GBYazi(d.Bellek) + " yerine en az " + bellek + " GB bellek");
+            if (d.Cekirdek < cekirdek)
+                eksik.Add(d.Cekirdek + " yerine en az " + cekirdek + " işlemci çekirdeği");
             return eksik;
         }
 
@@ -36,9 +38,10 @@ namespace PelreTec
             var engel = new List<string>();
             if (!d.Bit64)
                 engel.Add("SytaTo yalnızca 64 bit Windows'ta çalışır; bu bilgisayarın işletim sistemi 32 bit.");
-            if (Donanim.GB(d.Bellek) < Json.Sayi(this.kok, "bellek_gb", 0))
+            double enAz = Json.Sayi(this.kok, "bellek_gb", 0);
+            if (Donanim.GB(d.Bellek) < enAz)
                 engel.Add("Bu bilgisayarın belleği (" + Donanim.GBYazi(d.Bellek) + ") SytaTo için yetersiz; en az "
-                    + Json.Sayi(this.kok, "bellek_gb", 0) + " GB gerekir.");
+                    + enAz + " GB gerekir.");
             return engel;
         }
     }

@@ -25,10 +25,7 @@ namespace PelreTec
                 WebRequest istek = WebRequest.Create(uri);
                 HttpWebRequest http = istek as HttpWebRequest;
                 if (http != null)
-                {
                     http.UserAgent = "PelreTec/" + kurulumSurumu;
-                    http.Timeout = 30000;
-                }
                 using (WebResponse yanit = istek.GetResponse())
                 using (StreamReader okuyucu = new StreamReader(yanit.GetResponseStream(), Encoding.UTF8))
                     metin = okuyucu.ReadToEnd();
