@@ -73,6 +73,7 @@ namespace PelreTec
         public void Dispose()
         {
             try { this.surec.Kill(); } catch (Exception) { }
+            try { Directory.Delete(this.Dizin, true); } catch (Exception) { }
         }
     }
 }
