@@ -170,7 +170,7 @@ namespace PelreTec
                     // Hedefe yapılan bir güncelleme sirasinda hata çikarsa önceki, çalışan sürüm geri getirilir.
                     try
                     {
-                        if (!Directory.Exists(hedef) && Directory.Exists(eski))
+                        if (!Directory.Exists(hedef) && Ortak.BizimDizin(eski))
                             Directory.Move(eski, hedef);
                     }
                     catch (Exception) { }
@@ -178,7 +178,8 @@ namespace PelreTec
                 }
 
                 // Artık hedef hazır: eski (önceki sürüm) silinmesi başarısız olsa bile güvenli, bir sonraki kurulumda temizlenir.
-                try { Ortak.DizinSil(eski); } catch (Exception) { }
+                if (Ortak.BizimDizin(eski))
+                    try { Ortak.DizinSil(eski); } catch (Exception) { }
 
                 Kaydet(hedef);
                 if (this.YerelPaket == null)
@@ -329,6 +330,7 @@ namespace PelreTec
                     if (yanit != null && yanit.StatusCode == HttpStatusCode.NotFound)
                         throw new InvalidOperationException(
                             "Program paketi sunucuda bulunamadı. Lütfen sytato.example'dan kurulumu yeniden indirin.");
+                    if (yanit != null) yanit.Close();
                 }
 
                 long artan = File.Exists(parca) ? new FileInfo(parca).Length : 0;
@@ -372,7 +374,12 @@ namespace PelreTec
                 {
                     xz.StandardOutput.BaseStream.CopyTo(tar.StandardInput.BaseStream, 1 << 20);
                 }
-                catch (Exception hata) { aktarimHatasi = hata; }
+                catch (Exception hata)
+                {
+                    aktarimHatasi = hata;
+                    // tar erken çıktıysa xz'nin çıktısı yine boşaltılır; yoksa xz ve ona yazan ana iş parçacığı takılır.
+                    try { xz.StandardOutput.BaseStream.CopyTo(Stream.Null); } catch (Exception) { }
+                }
                 finally
                 {
                     // Aktarım bitince ya da koparsa tar'ın girdisi kapatılır.

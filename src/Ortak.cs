@@ -69,8 +69,10 @@ namespace PelreTec
                     string yol = Path.GetFullPath(surec.MainModule.FileName);
                     if (string.Equals(yol, hedef, StringComparison.OrdinalIgnoreCase))
                         liste.Add(surec);
+                    else
+                        surec.Dispose();
                 }
-                catch (Exception) { }
+                catch (Exception) { surec.Dispose(); }
             }
             return liste;
         }

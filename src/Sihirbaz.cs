@@ -350,8 +350,11 @@ namespace PelreTec
             {
                 klasörSeç.Description = "SytaTo'in kurulacağı klasörü seçin. "
                     + "Seçtiğiniz klasörün içinde \"SytaTo\" klasörü oluşturulur.";
-                klasörSeç.SelectedPath = Directory.Exists(SecilenDizin())
-                    ? SecilenDizin() : Path.GetDirectoryName(Ortak.VarsayilanDizin());
+                string secili;
+                try { secili = SecilenDizin(); }
+                catch (Exception) { secili = ""; }   // geçersiz yazılmış yolda öntanımlı klasörden açılır
+                klasörSeç.SelectedPath = Directory.Exists(secili)
+                    ? secili : Path.GetDirectoryName(Ortak.VarsayilanDizin());
                 if (klasörSeç.ShowDialog(this) != DialogResult.OK) return;
                 string yol = klasörSeç.SelectedPath.TrimEnd('\\');
                 if (!string.Equals(Path.GetFileName(yol), "SytaTo", StringComparison.OrdinalIgnoreCase))

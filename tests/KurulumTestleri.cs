@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -23,6 +25,12 @@ namespace PelreTec
             Assert.True(File.Exists(Path.Combine(dizin, "Kaldir.exe")));
             Assert.False(Directory.Exists(dizin + ".kurulum"));
             Assert.False(Directory.Exists(dizin + ".eski"));
+        }
+
+        static string Sha(byte[] veri)
+        {
+            return BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(veri))
+                .Replace("-", "").ToLowerInvariant();
         }
 
         static string EskiKurulum(string tmp)
@@ -88,12 +96,45 @@ namespace PelreTec
         }
 
         [Fact]
+        public void Acilamayan_paket_takilmadan_hata_verir_yabanci_eski_klasore_dokunulmaz()
+        {
+            string tmp = Yardimci.Gecici(), hata, d = Path.Combine(tmp, "SytaTo");
+            string belge = Path.Combine(d + ".eski", "belge.txt");
+            Directory.CreateDirectory(d + ".eski");
+            File.WriteAllText(belge, "belge");
+
+            // xz olarak açılan ama içi tar olmayan paket: tar, xz'nin çıktısı bitmeden çıkar.
+            string paket = Path.Combine(tmp, "bozuk.tar.xz");
+            using (Process p = Process.Start(new ProcessStartInfo("bash", "-c 'head -c 4000000 /dev/urandom | xz -0 > bozuk.tar.xz'")
+                   { UseShellExecute = false, WorkingDirectory = tmp }))
+                p.WaitForExit();
+            File.WriteAllText(Path.Combine(tmp, "manifest.json"), @"{""surum"": ""2.4.0"", ""paketler"": [{""anahtar"": ""hafif"",
+                ""ad"": ""Hafif"", ""adres"": ""bozuk.tar.xz"", ""boyut"": " + new FileInfo(paket).Length
+                + @", ""sha256"": """ + Sha(File.ReadAllBytes(paket)) + @"""}]}");
+            var kurulum = Task.Run(() =>
+            {
+                string h;
+                Yardimci.Calistir(tmp, null, out h, "/sessiz", "/dizin=" + d,
+                    "/manifest=" + new Uri(Path.Combine(tmp, "manifest.json")).AbsoluteUri);
+                return h;
+            });
+            Assert.True(kurulum.Wait(60000), "Kurulum paketi açarken takıldı.");
+            Assert.Contains("Dosyalar açılamadı", kurulum.Result);
+            Assert.False(Directory.Exists(d));
+            Assert.Equal("belge", File.ReadAllText(belge));
+
+            Yardimci.Calistir(tmp, null, out hata,
+                "/sessiz", "/manifest=" + this.sunucu.Adres, "/surum=hafif", "/dizin=" + d);
+            Assert.True(File.Exists(Path.Combine(d, "SytaTo.exe")), hata);
+            Assert.Equal("belge", File.ReadAllText(belge));
+        }
+
+        [Fact]
         public void Yarim_indirme_Range_ile_kaldigi_yerden_tamamlanir()
         {
             string tmp = Yardimci.Gecici(), hata, d = Path.Combine(tmp, "SytaTo");
             byte[] paket = File.ReadAllBytes(Path.Combine(this.sunucu.Dizin, "sytato-hafif.tar.xz"));
-            string sha = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(paket))
-                .Replace("-", "").ToLowerInvariant();
+            string sha = Sha(paket);
             int yarim = paket.Length / 2;
             File.WriteAllBytes(Path.Combine(tmp, "SytaTo_paket_" + sha.Substring(0, 12) + ".tar.xz.part"),
                 paket.Take(yarim).ToArray());
