@@ -211,14 +211,14 @@ namespace PelreTec
                 return this.YerelPaket;
             }
 
-            string betik = Cache();
-            string parca = betik + ".part";
+            string onbellek = Cache();
+            string parca = onbellek + ".part";
 
-            if (File.Exists(betik))
+            if (File.Exists(onbellek))
             {
-                if (new FileInfo(betik).Length == this.PaketBoyut && ShaDogru(betik))
-                    return betik;
-                File.Delete(betik);
+                if (new FileInfo(onbellek).Length == this.PaketBoyut && ShaDogru(onbellek))
+                    return onbellek;
+                File.Delete(onbellek);
             }
 
             Indir(parca);
@@ -228,8 +228,8 @@ namespace PelreTec
                 throw new InvalidOperationException(
                     "İndirilen dosya bozuk çıktı ve silindi. Lütfen kurulumu yeniden başlatın.");
             }
-            File.Move(parca, betik);
-            return betik;
+            File.Move(parca, onbellek);
+            return onbellek;
         }
 
         private bool ShaDogru(string yol)
@@ -306,7 +306,7 @@ namespace PelreTec
                                 double sn = sayac.Elapsed.TotalSeconds;
                                 string hiz = "";
                                 if (sn > 2)
-                                    hiz = "  ·  " + (((mevcut - oncekiBayt) / 1048576.0 / sn).ToString("0.0")) + " MB/sn";
+                                    hiz = "  ·  " + ((mevcut - oncekiBayt) / 1048576.0 / sn).ToString("0.0") + " MB/sn";
 
                                 Bildir("İndiriliyor: " + mevcut / 1048576 + " / "
                                        + this.PaketBoyut / 1048576 + " MB" + hiz,
@@ -391,14 +391,14 @@ namespace PelreTec
 
             try
             {
-                using (FileStream byte_ = File.OpenRead(paket))   // bellege yuklenmez: 1 MB'lik parca
+                using (FileStream paketDosyasi = File.OpenRead(paket))   // bellege yuklenmez: 1 MB'lik parca
                 {
-                    long paketBoyutu = byte_.Length;
+                    long paketBoyutu = paketDosyasi.Length;
                     long okunan = 0;
                     byte[] tampon = new byte[1 << 20];
                     int n;
                     Stream girdi = xz.StandardInput.BaseStream;
-                    while ((n = byte_.Read(tampon, 0, tampon.Length)) > 0)
+                    while ((n = paketDosyasi.Read(tampon, 0, tampon.Length)) > 0)
                     {
                         if (this.Iptal) throw new OperationCanceledException();
                         girdi.Write(tampon, 0, n);
@@ -415,8 +415,7 @@ namespace PelreTec
             }
             catch (Exception)
             {
-                Process[] surecler = { xz, tar };
-                foreach (Process s in surecler)
+                foreach (Process s in new[] { xz, tar })
                     try { if (!s.HasExited) s.Kill(); s.WaitForExit(); }
                     catch (Exception) { }
                 throw;
