@@ -136,8 +136,8 @@ namespace PelreTec
                 {
                     Ac(Path.Combine(arac, "7z.exe"), gecici, paket);
 
-                    if (!File.Exists(Path.Combine(gecici, "SytaTo.exe")) ||
-                        !File.Exists(Path.Combine(gecici, "Kaldir.exe")))
+                    if (!File.Exists(Path.Combine(gecici, Ortak.ProgramExe)) ||
+                        !File.Exists(Path.Combine(gecici, Ortak.KaldirExe)))
                         throw new InvalidOperationException(
                             "Kurulum dosyası eksik açıldı. Lütfen yeniden indirin.");
 

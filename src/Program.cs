@@ -13,8 +13,7 @@ namespace PelreTec
         {
             string hedef = Ortak.Arguman(args, "/dizin") ?? Ortak.VarsayilanDizin();
             string kuruluSurum = null;
-            using (var anahtar = Registry.CurrentUser.OpenSubKey(
-                "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\SytaTo"))
+            using (var anahtar = Registry.CurrentUser.OpenSubKey(Ortak.KayitYolu))
             {
                 if (anahtar != null)
                 {
@@ -22,7 +21,7 @@ namespace PelreTec
                     if (Ortak.Arguman(args, "/dizin") == null && !string.IsNullOrEmpty(eski)
                         && Ortak.BizimDizin(eski))
                         hedef = eski;
-                    kuruluSurum = anahtar.GetValue("SytaToSurumu") as string;
+                    kuruluSurum = anahtar.GetValue(Ortak.SurumDegeri) as string;
                 }
             }
 

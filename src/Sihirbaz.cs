@@ -357,8 +357,8 @@ namespace PelreTec
                     ? secili : Path.GetDirectoryName(Ortak.VarsayilanDizin());
                 if (klasörSeç.ShowDialog(this) != DialogResult.OK) return;
                 string yol = klasörSeç.SelectedPath.TrimEnd('\\');
-                if (!string.Equals(Path.GetFileName(yol), "SytaTo", StringComparison.OrdinalIgnoreCase))
-                    yol = Path.Combine(yol, "SytaTo");
+                if (!string.Equals(Path.GetFileName(yol), Ortak.Uygulama, StringComparison.OrdinalIgnoreCase))
+                    yol = Path.Combine(yol, Ortak.Uygulama);
                 dizinKutusu.Text = yol;
             }
         }
@@ -413,7 +413,7 @@ namespace PelreTec
                 {
                     try
                     {
-                        Process.Start(new ProcessStartInfo(Path.Combine(kurucu.Hedef, "SytaTo.exe"))
+                        Process.Start(new ProcessStartInfo(Path.Combine(kurucu.Hedef, Ortak.ProgramExe))
                         { WorkingDirectory = kurucu.Hedef });
                     }
                     catch (Exception ex)
