@@ -32,7 +32,7 @@ namespace PelreTec
         public string PaketUrl;
         public string PaketSha;
         public long PaketBoyut;
-        public string YerelPaket;       // --paket= ile verilmisse internet kullanilmaz
+        public string YerelPaket;       // /paket= ile verilmisse internet kullanilmaz
 
         public Kurucu()
         {

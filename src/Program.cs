@@ -25,8 +25,8 @@ namespace PelreTec
                 }
             }
 
-            string bayrakRapor = Ortak.Arguman(args, "/rapor");
-            if (Ortak.Bayrak(args, "/sessiz") || bayrakRapor != null)
+            string raporDosyasi = Ortak.Arguman(args, "/rapor");
+            if (Ortak.Bayrak(args, "/sessiz") || raporDosyasi != null)
             {
                 try
                 {
@@ -38,7 +38,7 @@ namespace PelreTec
                     var secilen = surum != null ? kurucu.Manifest.Bul(surum) : kurucu.Onerilen();
                     if (secilen == null)
                         throw new InvalidOperationException("Sunucuda böyle bir sürüm yok: " + surum);
-                    if (bayrakRapor != null)
+                    if (raporDosyasi != null)
                     {
                         var rapor = new StringBuilder(kurucu.Donanim.Rapor());
                         rapor.AppendLine("onerilen=" + kurucu.Onerilen().Anahtar);
@@ -46,7 +46,7 @@ namespace PelreTec
                             rapor.AppendLine("paket_" + p.Anahtar + "=" + p.Adres + " (" + p.Boyut + " bayt)\r\n"
                                 + "eksik_" + p.Anahtar + "=" + string.Join("; ", kurucu.Esikler.Eksikler(p, kurucu.Donanim)));
                         rapor.AppendLine("engel=" + string.Join("; ", kurucu.Esikler.Engeller(kurucu.Donanim)));
-                        File.WriteAllText(bayrakRapor, rapor.ToString(), new UTF8Encoding(false));
+                        File.WriteAllText(raporDosyasi, rapor.ToString(), new UTF8Encoding(false));
                         return 0;
                     }
                     if (!kurucu.Donanim.Bit64) return 4;
@@ -59,8 +59,8 @@ namespace PelreTec
                 }
                 catch (Exception ex)
                 {
-                    if (bayrakRapor != null)
-                        try { File.WriteAllText(bayrakRapor, "HATA " + ex.Message, new UTF8Encoding(false)); }
+                    if (raporDosyasi != null)
+                        try { File.WriteAllText(raporDosyasi, "HATA " + ex.Message, new UTF8Encoding(false)); }
                         catch (Exception) { }
                     Console.Error.WriteLine(ex.Message);
                     return 2;
