@@ -63,13 +63,13 @@ namespace PelreTec
             ust.Controls.Add(altBaslik);
             if (ico != null)
             {
-                var kücük = new PictureBox
+                var kucukSimge = new PictureBox
                 {
                     Image = new Icon(ico, 48, 48).ToBitmap(),
                     SizeMode = PictureBoxSizeMode.CenterImage
                 };
-                kücük.SetBounds(496, 12, 48, 48);
-                ust.Controls.Add(kücük);
+                kucukSimge.SetBounds(496, 12, 48, 48);
+                ust.Controls.Add(kucukSimge);
             }
 
             var alt = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Color.FromArgb(243, 244, 246) };
@@ -253,9 +253,9 @@ namespace PelreTec
         {
             baslik.Text = "Sürüm seçimi";
             altBaslik.Text = "Bilgisayarınıza en uygun sürüm seçildi; isterseniz değiştirebilirsiniz.";
-            var başlık = Yazi("Bilgisayarın için önerilen sürüm: " + onerilen.Ad);
-            başlık.Font = new Font("Segoe UI Semibold", 11f);
-            başlık.ForeColor = Lacivert;
+            var oneriBasligi = Yazi("Bilgisayarın için önerilen sürüm: " + onerilen.Ad);
+            oneriBasligi.Font = new Font("Segoe UI Semibold", 11f);
+            oneriBasligi.ForeColor = Lacivert;
             Yazi(Gerekce());
 
             string ozet = kurucu.Donanim.Ozet();
